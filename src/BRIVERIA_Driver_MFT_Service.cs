@@ -267,6 +267,7 @@ namespace DriverMFT_RegistrySettingService
 
         public static void Log(string logMessage)
         {
+            File.AppendAllText(m_LogFile, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + logMessage + Environment.NewLine);
         }
 
 
