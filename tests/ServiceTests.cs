@@ -10,6 +10,9 @@ using DriverMFT_RegistrySettingService;
 using Microsoft.Win32;
 using Xunit;
 
+// One test at a time: they share the environment (PATH, CAMERA_LIST), the registry and the log.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 /// <summary>
 /// Runs against the test command's own registry folders ($MONO_REGISTRY_PATH, $HOME/.mono/registry).
 /// </summary>
