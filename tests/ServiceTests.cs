@@ -133,7 +133,7 @@ public class ServiceTests
     /// </summary>
     static string[] UserValues()
     {
-        return XDocument.Load(UserSetting + "/values.xml").Root.Elements().OrderBy(value => (string)value.Attribute("name"))
-            .Reverse().Select(value => value.Value).ToArray();
+        return XDocument.Load(UserSetting + "/values.xml").Root.Elements()
+            .OrderByDescending(value => (string)value.Attribute("name")).Select(value => value.Value).ToArray();
     }
 }
