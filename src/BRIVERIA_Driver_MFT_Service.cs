@@ -102,8 +102,8 @@ namespace DriverMFT_RegistrySettingService
                 }
                 catch (Exception e)
                 {
-                    Trace.WriteLine(@"BRIVERIA MFT Set Registry Value : " + e.Message.ToString());
-                    Log(@"BRIVERIA MFT Set Registry Value : " + e.Message.ToString());
+                    Trace.WriteLine(@"BRIVERIA MFT Set Registry Value : " + e.Message);
+                    Log(@"BRIVERIA MFT Set Registry Value : " + e.Message);
                 }
             
         }
@@ -139,8 +139,8 @@ namespace DriverMFT_RegistrySettingService
             }
             catch(Exception e)
             {
-                Trace.WriteLine(@"BRIVERIA MFT Register DLL : " + e.Message.ToString());
-                Log(@"BRIVERIA MFT Register DLL " + dllPath + e.Message.ToString());
+                Trace.WriteLine(@"BRIVERIA MFT Register DLL : " + e.Message);
+                Log(@"BRIVERIA MFT Register DLL " + dllPath + e.Message);
             }
 
             
@@ -170,8 +170,7 @@ namespace DriverMFT_RegistrySettingService
             }
             _mfWrapper.InitVideoDevice(640, 480, 0, IntPtr.Zero, IntPtr.Zero);
             String[] devicesFriendlyName, devicesHWID;
-            int deviceCount = -1;
-            deviceCount = _mfWrapper.getDeviceCount();
+            int deviceCount = _mfWrapper.getDeviceCount();
             if (deviceCount <= 0)
             {
                 Log(@"deviceCount 0");
